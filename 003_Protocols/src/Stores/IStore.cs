@@ -1,0 +1,7 @@
+namespace MelsaNia.Core;
+
+public interface IStore
+{
+    string? Get(string key);
+    void Put(string key, string value);
+}
