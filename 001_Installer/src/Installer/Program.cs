@@ -26,7 +26,7 @@ internal sealed class InstallWindow : Form
         this.launch = launch;
         Text = "MelsaNia"; ClientSize = new(504, 200); StartPosition = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; BackColor = Color.FromArgb(247,245,255);
-        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!;
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)!;
         Controls.Add(new Label { Text = "MELSANIA", Font = new Font("Segoe UI", 24, FontStyle.Bold), ForeColor = Color.FromArgb(112,80,245), AutoSize = true, Location = new(27,28) });
         Controls.Add(status); Controls.Add(progress);
         Shown += async (_, _) => await Install();

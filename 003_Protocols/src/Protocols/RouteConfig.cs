@@ -6,6 +6,8 @@ using System.Text.Json.Nodes;
 
 namespace MelsaNia.Core;
 
+public record ParsedRoute(string Host, int Port, JsonObject Outbound);
+
 public static class RouteConfig
 {
     public static ParsedRoute Parse(Route route)

@@ -3,5 +3,5 @@ namespace MelsaNia.Core;
 public interface IStore
 {
     string? Get(string key);
-    void Put(string key, string value);
+    void Put(string key, string? value);
 }

@@ -20,7 +20,7 @@ public sealed class MadApi
     {
         storage = store;
         client = transport ?? new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) {
-            BaseAddress = new Uri("https://api.example/"), Timeout = TimeSpan.FromSeconds(25)
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("MELSANIA_API") ?? "https://api.example/"), Timeout = TimeSpan.FromSeconds(25)
         };
     }
 
@@ -132,4 +132,8 @@ public record Route(string Id, string Name, string Protocol, string Config) {
     [System.Text.Json.Serialization.JsonIgnore]
     public string Country => Countries.FirstOrDefault(c => Name.Contains(c.Ru, StringComparison.OrdinalIgnoreCase) || Name.Contains(c.En, StringComparison.OrdinalIgnoreCase)).Code ?? (Lte ? "LTE" : "•");
 }
+public record Session(string AccessToken, string RefreshToken, int ExpiresIn);
+public record Challenge(string Id);
+public record TelegramFlow([property: JsonPropertyName("session_id")] string Id, [property: JsonPropertyName("poll_secret")] string Secret, string Link);
+public record Exchange(string? AccessToken, string? RefreshToken, int ExpiresIn);
 public record Access(User User, Subscription Subscription, int Revision, Device[] Devices, Route[] Routes);
