@@ -61,6 +61,8 @@ public sealed class ViewModel : INotifyPropertyChanged
         foreach (var name in new[] { nameof(SelectedTitle), nameof(CanConnect), nameof(LoggedIn), nameof(Access) }) Raise(name);
     }
 
+    async Task Load() => Access = await api.Access(SelectedDevice);
+
     async Task Run(Func<Task> job)
     {
         Busy = true;
@@ -71,7 +73,7 @@ public sealed class ViewModel : INotifyPropertyChanged
     }
 
     public Task Email(string address) => Run(async () => Challenge = (await api.StartEmail(address)).Id);
-    public Task Verify(string code) => Run(async () => { await api.Verify(Challenge, code); Challenge = ""; Access = await api.Access(SelectedDevice); });
+    public Task Verify(string code) => Run(async () => { await api.Verify(Challenge, code); Challenge = ""; await Load(); });
     public void ChangeEmail() { Challenge = ""; Error = ""; }
 
     public Task Telegram() => Run(async () => {
@@ -83,7 +85,7 @@ public sealed class ViewModel : INotifyPropertyChanged
             for (var until = DateTime.UtcNow.AddMinutes(5); DateTime.UtcNow < until;)
             {
                 await Task.Delay(2000);
-                if (await api.Exchange(flow, CancellationToken.None)) { Access = await api.Access(SelectedDevice); return; }
+                if (await api.Exchange(flow, CancellationToken.None)) { await Load(); return; }
             }
             throw new TimeoutException(T("Вход через Telegram не подтверждён.", "The Telegram sign-in was not confirmed."));
         }
@@ -92,7 +94,7 @@ public sealed class ViewModel : INotifyPropertyChanged
 
     public Task Restore() => api.HasSession ? Refresh() : Task.CompletedTask;
     public Task Refresh() => Run(async () => {
-        try { Access = await api.Access(SelectedDevice); }
+        try { await Load(); }
         catch (ApiException e) when (e.Status == 401) { api.Clear(); Access = null; throw; }
     });
 
