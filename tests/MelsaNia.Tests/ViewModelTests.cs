@@ -19,11 +19,11 @@ public class ViewModelTests : IDisposable
 
     ViewModel Model(string name = "settings.json") { var store = stand.Store(name); return new ViewModel(store, stand.Api(store), tunnel); }
 
-    async Task<ViewModel> SignedIn(string email = "ann@example.com")
+    async Task<ViewModel> SignedIn(string name = "settings.json")
     {
-        var model = Model();
-        await model.Email(email);
-        await model.Verify(stand.Server.Codes[email]);
+        var model = Model(name);
+        await model.Email("ann@example.com");
+        await model.Verify(stand.Server.Codes["ann@example.com"]);
         return model;
     }
 
@@ -104,9 +104,7 @@ public class ViewModelTests : IDisposable
     public async Task SlotHeldElsewhereEndsInError()
     {
         var model = await WithRoutes();
-        var other = Model("other.json");
-        await other.Email("ann@example.com");
-        await other.Verify(stand.Server.Codes["ann@example.com"]);
+        var other = await SignedIn("other.json");
         await other.ChooseDevice(model.SelectedDevice!);
         Assert.Null(other.SelectedDevice);
         Assert.Empty(other.Routes);

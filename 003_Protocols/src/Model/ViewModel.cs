@@ -58,7 +58,7 @@ public sealed class ViewModel : INotifyPropertyChanged
         var current = Current;
         Routes = (Access?.Routes ?? []).Select(r => new RouteRow(r, favorites.Contains(r.Id), pings.TryGetValue(r.Id, out var ms) ? ms : null, r == current)).OrderByDescending(r => r.Favorite).ToList();
         Devices = (Access?.Devices ?? []).Select(d => new DeviceChoice(d.Id, $"{d.Label} · {(d.Id == SelectedDevice ? T("этот компьютер", "this computer") : d.Status == "free" ? T("свободен", "free") : T("занят", "in use"))}")).ToList();
-        foreach (var name in new[] { nameof(SelectedTitle), nameof(CanConnect), nameof(LoggedIn), nameof(Access) }) Raise(name);
+        foreach (var name in new[] { nameof(SelectedDevice), nameof(SelectedTitle), nameof(CanConnect), nameof(LoggedIn), nameof(Access) }) Raise(name);
     }
 
     async Task Load() => Access = await api.Access(SelectedDevice);
@@ -101,7 +101,6 @@ public sealed class ViewModel : INotifyPropertyChanged
     public Task ChooseDevice(string id) => Run(async () => {
         Access = await api.Access(id);
         store.Put("device", id);
-        Raise(nameof(SelectedDevice));
     });
 
     public async Task Select(Route route)
@@ -196,7 +195,6 @@ public sealed class ViewModel : INotifyPropertyChanged
         Challenge = "";
         pings.Clear();
         Show();
-        Raise(nameof(SelectedDevice));
     }
 
     public string Diagnostics() => string.Join(Environment.NewLine,
