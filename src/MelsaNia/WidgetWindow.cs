@@ -7,7 +7,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Sp = MelsaNia.Core;
+using MelsaNia.Core;
 
 namespace MelsaNia;
 
@@ -19,7 +19,7 @@ public sealed class WidgetWindow : Window
 {
     public WidgetWindow(ViewModel model, int style, Action reveal)
     {
-        var spaceMode = style == 0;
+        var classicMode = style == 0;
         var wideMode = style == 2;
         Style = (Style)FindResource(typeof(Window));
         Title = "MelsaNia · Widget";
@@ -35,16 +35,16 @@ public sealed class WidgetWindow : Window
         Left = Math.Max(0, SystemParameters.WorkArea.Right - Width - 24);
         Top = Math.Max(0, SystemParameters.WorkArea.Bottom - Height - 24);
 
-        var core = Brush(spaceMode ? "#282137" : "#F6F1FF");
-        var muted = Brush(spaceMode ? "#8D819E" : "#B2A1C9");
+        var foreground = Brush(classicMode ? "#282137" : "#F6F1FF");
+        var muted = Brush(classicMode ? "#8D819E" : "#B2A1C9");
         var shell = new Border
         {
             Margin = new Thickness(7),
             CornerRadius = new CornerRadius(27),
-            BorderBrush = Brush(spaceMode ? "#F8F4FF" : "#67577F"),
+            BorderBrush = Brush(classicMode ? "#F8F4FF" : "#67577F"),
             BorderThickness = new Thickness(1),
             Padding = new Thickness(17, 14, 17, 15),
-            Background = spaceMode
+            Background = classicMode
                 ? new LinearGradientBrush(Color.FromRgb(250, 247, 255), Color.FromRgb(231, 223, 248), 45)
                 : new LinearGradientBrush(Color.FromRgb(65, 47, 91), Color.FromRgb(29, 24, 44), 60)
         };
@@ -63,11 +63,11 @@ public sealed class WidgetWindow : Window
         {
             Width = 18,
             Height = 18,
-            Fill = core,
+            Fill = foreground,
             OpacityMask = new ImageBrush(new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/MelsaNia;component/Assets/mark.png")))
         };
         brand.Children.Add(logo);
-        brand.Children.Add(new TextBlock { Text = "MELSANIA", FontSize = 9, FontWeight = FontWeights.Bold, Foreground = core, Margin = new Thickness(7, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
+        brand.Children.Add(new TextBlock { Text = "MELSANIA", FontSize = 9, FontWeight = FontWeights.Bold, Foreground = foreground, Margin = new Thickness(7, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
         top.Children.Add(brand);
 
         var close = new Button
@@ -79,13 +79,13 @@ public sealed class WidgetWindow : Window
             Background = Brushes.Transparent,
             HorizontalAlignment = HorizontalAlignment.Right,
             Opacity = .6,
-            ToolTip = Sp.Lang.T("Закрыть виджет", "Close widget")
+            ToolTip = Lang.T("Закрыть виджет", "Close widget")
         };
         close.Click += (_, _) => Close();
         top.Children.Add(close);
         top.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2) reveal(); else DragMove(); };
 
-        var status = new TextBlock { FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = core, VerticalAlignment = VerticalAlignment.Center };
+        var status = new TextBlock { FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = foreground, VerticalAlignment = VerticalAlignment.Center };
         var dot = new Ellipse { Width = 5, Height = 5, Margin = new Thickness(0, 0, 7, 0) };
         var statusRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = wideMode ? HorizontalAlignment.Left : HorizontalAlignment.Center };
         statusRow.Children.Add(dot);
@@ -112,7 +112,7 @@ public sealed class WidgetWindow : Window
             Height = wideMode ? 148 : 166,
             HorizontalAlignment = HorizontalAlignment.Center,
             FadeWhenOff = true,
-            ToolTip = Sp.Lang.T("Включить / выключить VPN", "Toggle VPN")
+            ToolTip = Lang.T("Включить / выключить VPN", "Toggle VPN")
         };
         orb.SetBinding(PowerOrb.ConnectedProperty, new Binding(nameof(ViewModel.Connected)));
         orb.SetBinding(PowerOrb.ConnectingProperty, new Binding(nameof(ViewModel.Connecting)));
@@ -133,8 +133,8 @@ public sealed class WidgetWindow : Window
             body.Children.Add(stack);
             var rows = new[]
             {
-                (Sp.Lang.T("СКАЧАНО", "DOWNLOADED"), "Downloaded", "down"),
-                (Sp.Lang.T("ОТПРАВЛЕНО", "UPLOADED"), "Uploaded", "up")
+                (Lang.T("СКАЧАНО", "DOWNLOADED"), "Downloaded", "down"),
+                (Lang.T("ОТПРАВЛЕНО", "UPLOADED"), "Uploaded", "up")
             };
             foreach (var row in rows)
             {
@@ -142,7 +142,7 @@ public sealed class WidgetWindow : Window
                 label.Children.Add(new MadIcon { Kind = row.Item3, Width = 11, Height = 11, Stroke = muted });
                 label.Children.Add(new TextBlock { Text = row.Item1, FontSize = 8, Foreground = muted, Margin = new Thickness(5, 0, 0, 0) });
                 stack.Children.Add(label);
-                var number = new TextBlock { FontSize = 19, FontWeight = FontWeights.SemiBold, Foreground = core, Margin = new Thickness(0, 0, 0, 5) };
+                var number = new TextBlock { FontSize = 19, FontWeight = FontWeights.SemiBold, Foreground = foreground, Margin = new Thickness(0, 0, 0, 5) };
                 number.SetBinding(TextBlock.TextProperty, new Binding(row.Item2));
                 stack.Children.Add(number);
             }
@@ -155,7 +155,7 @@ public sealed class WidgetWindow : Window
 
         void Refresh()
         {
-            status.Text = model.Connected ? Sp.Lang.T("VPN включён", "VPN is on") : model.Connecting ? Sp.Lang.T("Подключаемся…", "Connecting…") : Sp.Lang.T("VPN выключен", "VPN is off");
+            status.Text = model.Connected ? Lang.T("VPN включён", "VPN is on") : model.Connecting ? Lang.T("Подключаемся…", "Connecting…") : Lang.T("VPN выключен", "VPN is off");
             dot.Fill = model.Connected ? Brush("#40DFA4") : muted;
         }
         model.PropertyChanged += RefreshOnVisualChange;
