@@ -34,10 +34,10 @@ public sealed class FlagBadge : FrameworkElement
             case "LTE":
                 dc.Pop();
                 var outline = new Pen(new SolidColorBrush(Color.FromRgb(121, 85, 255)), 1.4);
-                double deviceW = w * .6, deviceH = ActualHeight * .93, x = (w - deviceW) / 2, yy2 = (ActualHeight - deviceH) / 2;
-                dc.DrawRoundedRectangle(null, outline, new Rect(x, yy2, deviceW, deviceH), 2, 2);
-                dc.DrawLine(outline, new Point(w * .43, yy2 + 3), new Point(w * .57, yy2 + 3));
-                dc.DrawLine(outline, new Point(w * .47, yy2 + deviceH - 3), new Point(w * .53, yy2 + deviceH - 3));
+                double deviceW = w * .6, deviceH = ActualHeight * .93, x = (w - deviceW) / 2, deviceY = (ActualHeight - deviceH) / 2;
+                dc.DrawRoundedRectangle(null, outline, new Rect(x, deviceY, deviceW, deviceH), 2, 2);
+                dc.DrawLine(outline, new Point(w * .43, deviceY + 3), new Point(w * .57, deviceY + 3));
+                dc.DrawLine(outline, new Point(w * .47, deviceY + deviceH - 3), new Point(w * .53, deviceY + deviceH - 3));
                 return;
             default:
                 dc.Pop();

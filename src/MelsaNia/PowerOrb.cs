@@ -82,9 +82,9 @@ public sealed class PowerOrb : Button
                 double p = (ripple.Elapsed.TotalSeconds - i * .38) / 1.7;
                 if (p is >= 0 and <= 1)
                 {
-                    double scale = r * (1 + 1.05 * (1 - Math.Pow(1 - p, 2)));
+                    double radius = r * (1 + 1.05 * (1 - Math.Pow(1 - p, 2)));
                     var color = Color.FromArgb((byte)(115 * (1 - p)), 47, 222, 156);
-                    dc.DrawEllipse(null, new Pen(new SolidColorBrush(color), 2.5), c, scale, scale);
+                    dc.DrawEllipse(null, new Pen(new SolidColorBrush(color), 2.5), c, radius, radius);
                 }
             }
         var aura = new RadialGradientBrush(Color.FromArgb((byte)(Connected ? 115 : off ? 8 : 48), 123, 82, 255), Colors.Transparent);
