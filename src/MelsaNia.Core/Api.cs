@@ -114,10 +114,10 @@ public record Route(string Id, string Name, string Protocol, string Config) {
         ("Нидерланды", "Netherlands", "NL"), ("Франция", "France", "FR"), ("Швеция", "Sweden", "SE"), ("Швейцария", "Switzerland", "CH"),
         ("Великобритания", "United Kingdom", "GB"), ("США", "United States", "US"), ("Европа", "Europe", "EU"), ("Россия", "Russia", "RU")
     ];
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public bool Lte => Regex.IsMatch(Name, @"\blte\b", RegexOptions.IgnoreCase);
     /// Route names always arrive in one language; only the display title changes.
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string Title {
         get {
             var t = Regex.Replace(Name, "[\uD83C][\uDDE6-\uDDFF]", "").Replace("📱","").Replace("🛟","").Trim();
@@ -129,7 +129,7 @@ public record Route(string Id, string Name, string Protocol, string Config) {
             return t;
         }
     }
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string Country => Countries.FirstOrDefault(c => Name.Contains(c.Ru, StringComparison.OrdinalIgnoreCase) || Name.Contains(c.En, StringComparison.OrdinalIgnoreCase)).Code ?? (Lte ? "LTE" : "•");
 }
 public record Session(string AccessToken, string RefreshToken, int ExpiresIn);

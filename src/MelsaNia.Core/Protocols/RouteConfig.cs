@@ -66,7 +66,6 @@ public static class RouteConfig
         var inbounds = new JsonArray();
         if (tun) inbounds.Add(new JsonObject { ["tag"] = "vpn", ["protocol"] = "tun", ["settings"] = new JsonObject { ["name"] = "MelsaNia", ["MTU"] = 1400 } });
         if (socksPort > 0) inbounds.Add(new JsonObject { ["tag"] = "check", ["listen"] = "127.0.0.1", ["port"] = socksPort, ["protocol"] = "socks", ["settings"] = new JsonObject { ["auth"] = "noauth", ["udp"] = false } });
-        var x = new JsonObject { ["log"] = new JsonObject { ["loglevel"] = "error", ["access"] = "none" }, ["inbounds"] = inbounds, ["outbounds"] = new JsonArray { outbound }, ["routing"] = new JsonObject { ["domainStrategy"] = "AsIs" } };
-        return x.ToJsonString();
+        return new JsonObject { ["log"] = new JsonObject { ["loglevel"] = "error", ["access"] = "none" }, ["inbounds"] = inbounds, ["outbounds"] = new JsonArray { outbound }, ["routing"] = new JsonObject { ["domainStrategy"] = "AsIs" } }.ToJsonString();
     }
 }
