@@ -64,7 +64,7 @@ public sealed class ApiServer : IDisposable
 
     void Handle(HttpListenerContext context)
     {
-        using var response = context.Response;
+        var response = context.Response;
         int status; JsonNode? answer;
         try
         {
@@ -74,7 +74,7 @@ public sealed class ApiServer : IDisposable
         catch (Exception e) { (status, answer) = (400, new JsonObject { ["error"] = e.Message }); }
         response.StatusCode = status;
         response.ContentType = answer is JsonValue ? "text/plain; charset=utf-8" : "application/json";
-        response.OutputStream.Write(Encoding.UTF8.GetBytes(answer is JsonValue page ? page.GetValue<string>() : answer?.ToJsonString() ?? ""));
+        response.Close(Encoding.UTF8.GetBytes(answer is JsonValue page ? page.GetValue<string>() : answer?.ToJsonString() ?? ""), true);
     }
 
     (int, JsonNode?) Answer(HttpListenerRequest request, JsonNode? body)
