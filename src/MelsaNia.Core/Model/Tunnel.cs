@@ -24,12 +24,15 @@ public class Tunnel
             if (Interface != null) { _ = Watch(process); return true; }
             await Task.Delay(250);
         }
+        helper = null;
+        process.Dispose();
         return false;
     }
 
     async Task Watch(Process process)
     {
         await process.WaitForExitAsync();
+        process.Dispose();
         if (process == helper) { helper = null; Exited?.Invoke(); }
     }
 
